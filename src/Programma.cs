@@ -243,3 +243,20 @@ internal static class Disinstallazione
         return 0;
     }
 }
+
+// Avvio: senza argomenti installa; "-disinstalla" dalla copia installata, "-disinstalla-ora" dalla copia temporanea.
+internal static class Programma
+{
+    private static int Main(string[] args)
+    {
+        if (args.Length >= 2 && args[0] == "-disinstalla-ora")
+        {
+            return Disinstallazione.Adesso(args[1]);
+        }
+        if (args.Length >= 1 && args[0] == "-disinstalla")
+        {
+            return Disinstallazione.Avvia();
+        }
+        return Lavoro.Installa();
+    }
+}
