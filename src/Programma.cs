@@ -16,16 +16,16 @@ internal static class WebView2
     // Presente quando e' installato un ambiente WebView2 reale (il valore "pv" non vuoto).
     public static bool Presente()
     {
-        Microsoft.Win32.RegistryHive[] radici = { Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryHive.CurrentUser };
-        foreach (Microsoft.Win32.RegistryHive radice in radici)
+        RegistryHive[] radici = { RegistryHive.LocalMachine, RegistryHive.CurrentUser };
+        foreach (RegistryHive radice in radici)
         {
-            Microsoft.Win32.RegistryView[] viste = { Microsoft.Win32.RegistryView.Registry32, Microsoft.Win32.RegistryView.Registry64 };
-            foreach (Microsoft.Win32.RegistryView vista in viste)
+            RegistryView[] viste = { RegistryView.Registry32, RegistryView.Registry64 };
+            foreach (RegistryView vista in viste)
             {
                 try
                 {
-                    using (Microsoft.Win32.RegistryKey apertura = Microsoft.Win32.RegistryKey.OpenBaseKey(radice, vista))
-                    using (Microsoft.Win32.RegistryKey k = apertura.OpenSubKey(CLIENTE))
+                    using (RegistryKey apertura = RegistryKey.OpenBaseKey(radice, vista))
+                    using (RegistryKey k = apertura.OpenSubKey(CLIENTE))
                     {
                         string pv = k == null ? null : k.GetValue("pv") as string;
                         if (!string.IsNullOrEmpty(pv) && pv != "0.0.0.0")
@@ -72,7 +72,7 @@ internal static class WebView2
                 perche = "firma non valida";
                 return false;
             }
-            using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(file, "/silent /install") { UseShellExecute = false, CreateNoWindow = true }))
+            using (Process p = Process.Start(new ProcessStartInfo(file, "/silent /install") { UseShellExecute = false, CreateNoWindow = true }))
             {
                 if (!p.WaitForExit(900000))
                 {
@@ -198,12 +198,12 @@ internal static class Disinstallazione
     {
         try
         {
-            string cartella = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            string temp = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "evremex-disinstalla-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-            System.IO.Directory.CreateDirectory(temp);
-            string copia = System.IO.Path.Combine(temp, "Disinstalla.exe");
-            System.IO.File.Copy(Assembly.GetExecutingAssembly().Location, copia, true);
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(copia, "-disinstalla-ora \"" + cartella + "\"") { UseShellExecute = true });
+            string cartella = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string temp = Path.Combine(Path.GetTempPath(), "evremex-disinstalla-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(temp);
+            string copia = Path.Combine(temp, "Disinstalla.exe");
+            File.Copy(Assembly.GetExecutingAssembly().Location, copia, true);
+            Process.Start(new ProcessStartInfo(copia, "-disinstalla-ora \"" + cartella + "\"") { UseShellExecute = true });
             return 0;
         }
         catch (Exception)
@@ -217,11 +217,11 @@ internal static class Disinstallazione
     {
         Lavoro.ChiudiApp();
         Thread.Sleep(600);
-        for (int tentativo = 0; tentativo < 10 && System.IO.Directory.Exists(dove); tentativo++)
+        for (int tentativo = 0; tentativo < 10 && Directory.Exists(dove); tentativo++)
         {
             try
             {
-                System.IO.Directory.Delete(dove, true);
+                Directory.Delete(dove, true);
             }
             catch (Exception)
             {
@@ -229,15 +229,15 @@ internal static class Disinstallazione
                 Thread.Sleep(500);
             }
         }
-        string[] scorciatoie = { System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Microsoft\Windows\Start Menu\Programs\Evremex WinCleaner.lnk"),
-                                 System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Evremex WinCleaner.lnk") };
+        string[] scorciatoie = { Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Microsoft\Windows\Start Menu\Programs\Evremex WinCleaner.lnk"),
+                                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Evremex WinCleaner.lnk") };
         foreach (string s in scorciatoie)
         {
-            try { System.IO.File.Delete(s); } catch (Exception) { }
+            try { File.Delete(s); } catch (Exception) { }
         }
         try
         {
-            Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\EvremexWinCleaner", false);
+            Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\EvremexWinCleaner", false);
         }
         catch (Exception) { }
         return 0;
