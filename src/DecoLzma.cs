@@ -48,7 +48,7 @@ internal sealed class DecoLzma
         ushort[] a = new ushort[n];
         for (int i = 0; i < n; i++)
         {
-            a[i] = (ushort)1024;
+            a[i] = 1024;
         }
         return a;
     }
@@ -241,7 +241,7 @@ internal sealed class DecoLzma
             {
                 // literal: il contesto dipende dalla posizione e dal byte precedente
                 uint precedente = totale > 0 ? Indietro(1) : 0u;
-                int baseLit = 768 * ((int)(((uint)(totale) & maschera2) << lc) + (int)(precedente >> (8 - lc)));
+                int baseLit = 768 * ((int)(((uint)totale & maschera2) << lc) + (int)(precedente >> (8 - lc)));
 
                 uint simbolo = 1;
                 if (stato >= 7)
