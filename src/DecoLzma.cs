@@ -212,10 +212,10 @@ internal sealed class DecoLzma
         uint rep0 = 0, rep1 = 0, rep2 = 0, rep3 = 0;
         int stato = 0;
 
-        uint maschera = (1u << pb) - 1;
-        uint maschera2 = (1u << lp) - 1;
+        uint mascheraPb = (1u << pb) - 1;
+        uint mascheraLp = (1u << lp) - 1;
 
-        uint logico = 4 * 1024 * 1024;
+        uint prossimoAvanzamento = 4 * 1024 * 1024;
         while (true)
         {
             if (finitoIndicato && daFare == 0)
@@ -227,21 +227,21 @@ internal sealed class DecoLzma
                 uscita(finestra, (int)consegnato, (int)(pos - consegnato));
                 consegnato = pos;
             }
-            if ((uint)totale >= logico)
+            if ((uint)totale >= prossimoAvanzamento)
             {
-                logico = (uint)totale + 4 * 1024 * 1024;
+                prossimoAvanzamento = (uint)totale + 4 * 1024 * 1024;
                 if (avanzamento != null)
                 {
                     avanzamento();
                 }
             }
 
-            uint pb_ = (uint)totale & maschera;
-            if (Bit(isMatch, (stato << 4) + (int)pb_) == 0)
+            uint posState = (uint)totale & mascheraPb;
+            if (Bit(isMatch, (stato << 4) + (int)posState) == 0)
             {
                 // literal: il contesto dipende dalla posizione e dal byte precedente
                 uint precedente = totale > 0 ? Indietro(1) : 0u;
-                int baseLit = 768 * ((int)(((uint)totale & maschera2) << lc) + (int)(precedente >> (8 - lc)));
+                int baseLit = 768 * ((int)(((uint)totale & mascheraLp) << lc) + (int)(precedente >> (8 - lc)));
 
                 uint simbolo = 1;
                 if (stato >= 7)
@@ -290,7 +290,7 @@ internal sealed class DecoLzma
                 }
                 if (Bit(isRep0, stato) == 0)
                 {
-                    if (Bit(isRep0Long, (stato << 4) + (int)pb_) == 0)
+                    if (Bit(isRep0Long, (stato << 4) + (int)posState) == 0)
                     {
                         // un solo byte alla distanza piu' recente
                         stato = stato < 7 ? 9 : 11;
@@ -325,7 +325,7 @@ internal sealed class DecoLzma
                     rep1 = rep0;
                     rep0 = distanza;
                 }
-                lunghezza = lunRip.Leggi(this, pb_);
+                lunghezza = lunRip.Leggi(this, posState);
                 stato = stato < 7 ? 8 : 11;
             }
             else
@@ -334,7 +334,7 @@ internal sealed class DecoLzma
                 rep2 = rep1;
                 rep1 = rep0;
 
-                lunghezza = lunMatch.Leggi(this, pb_);
+                lunghezza = lunMatch.Leggi(this, posState);
                 stato = stato < 7 ? 7 : 10;
                 uint slot = Albero(posSlot, (int)(lunghezza < 4 ? lunghezza : 3) << 6, 6);
                 if (slot < 4)
